@@ -9,7 +9,6 @@ namespace dralaRo
     using System.IO.Ports;
     using System.IO;
     using System.Drawing;
-    using dralaRoAPI;
     using System.Globalization;
 
     /// <summary>

@@ -133,7 +133,7 @@ namespace dralaRo
                 myLog = new Logger("-.log", logpath);
 
                 // Results go in a per-day folder named year-monthday, for example "2024-0315".
-                sDataPath = datapath + "\\" + DateTime.Now.Year.ToString("0000") + "-" + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + "\\";
+                sDataPath = datapath + Path.DirectorySeparatorChar + DateTime.Now.Year.ToString("0000") + "-" + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + Path.DirectorySeparatorChar;
 
                 if (!Directory.Exists(sDataPath))
                     Directory.CreateDirectory(sDataPath);

@@ -26,7 +26,7 @@ namespace dralaRo
             Prefix = DateTime.Now.ToString("[MMdd-HH.mm.ss]");
             // Files go in a per-day subfolder, e.g. for 5 March 2024 the folder is
             // <path>\2024-0305\.
-            path = _path + "\\" + DateTime.Now.Year.ToString("0000") + "-" + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + "\\";
+            path = _path + Path.DirectorySeparatorChar + DateTime.Now.Year.ToString("0000") + "-" + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + Path.DirectorySeparatorChar;
             LogFileName = path + Prefix + "-" + _LogFileName;
             if (!Directory.Exists(path))
             {

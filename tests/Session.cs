@@ -1,0 +1,90 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace dralaRo.Tests
+{
+    /// <summary>
+    /// Runs sessions as the operator does: the control window's fields and buttons, the pointer
+    /// on an answer, and a wait that pumps the window messages that the experiment's timer threads
+    /// invoke.
+    /// </summary>
+    public static class Session
+    {
+        static Session()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "examples")))
+                dir = Path.GetDirectoryName(dir);
+            Directory.SetCurrentDirectory(dir);
+        }
+
+        public static string NewDataFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "dralaRo-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static TestControlWindow Start(string xml, string dataFolder, Experiment.InputMode mode = Experiment.InputMode.MouseEmulation)
+        {
+            TestControlWindow tcw = new TestControlWindow();
+            tcw.Show();
+            tcw.textBoxExpFile.Text = xml;
+            tcw.textBoxSubjectID.Text = "S01";
+            tcw.textBoxDataPath.Text = dataFolder;
+            tcw.comboBoxInputMode.SelectedIndex = (int)mode;
+            tcw.buttonStart.PerformClick();
+            return tcw;
+        }
+
+        public static void WaitFor(Func<bool> done, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done())
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException();
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        public static void Pump(int ms)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            WaitFor(() => DateTime.Now > end);
+        }
+
+        /// <summary>
+        /// Puts the pointer on the centre of area roi of the trial on screen.
+        /// </summary>
+        public static void PointAt(Experiment exp, int roi)
+        {
+            WaitFor(() => exp.myROIList.myRoiList.Count > roi);
+            RoiListElement r = exp.myROIList.myRoiList[roi];
+            Cursor.Position = new Point(r.x0 + r.width / 2, r.y0 + r.height / 2);
+        }
+
+        /// <summary>
+        /// Waits for the session's end: the CSV is written and the control window is ready again.
+        /// </summary>
+        public static void WaitForEnd(TestControlWindow tcw, int seconds = 60)
+        {
+            WaitFor(() => tcw.myExp.exp_status == Experiment.ExperimentStatus.Ending && tcw.buttonStart.Enabled, seconds);
+        }
+
+        /// <summary>
+        /// The CSV rows split into fields, header first.
+        /// </summary>
+        public static string[][] Csv(string dataFolder)
+        {
+            string[] files = Directory.GetFiles(dataFolder, "*.csv", SearchOption.AllDirectories);
+            Assert.Single(files);
+            return Array.ConvertAll(File.ReadAllLines(files[0]), l => Array.ConvertAll(l.Split(';'), f => f.Trim()));
+        }
+    }
+}
