@@ -3,7 +3,7 @@ using Xunit;
 
 namespace dralaRo.Tests
 {
-    public class ControlWindowTests
+    public class ControlWindowTests : SessionTests
     {
         [Fact]
         public void MultipleChoiceRunsFromTheControlWindowToItsCsv()
@@ -25,7 +25,65 @@ namespace dralaRo.Tests
             Assert.Equal(new[] { "C", "001" }, new[] { rows[1][2], rows[1][3] });
             Assert.Equal(new[] { "C", "000" }, new[] { rows[2][2], rows[2][3] });
             Assert.Equal("Score: 1   Timeouts: 0", tcw.labelFigures.Text);
-            tcw.Close();
+        }
+
+        [Fact]
+        public void TrainingThenScoreScreenThenRealTrials()
+        {
+            string data = Session.NewDataFolder();
+            TestControlWindow tcw = Session.Start("examples/MultipleChoice.xml", data);
+            tcw.buttonTraining.PerformClick();
+            Session.Answer(tcw.myExp, 0, 0);
+            Session.WaitFor(() => tcw.myExp.exp_status == Experiment.ExperimentStatus.DisplayTrainingResults && tcw.buttonTrials.Enabled);
+            Assert.Equal(1, tcw.myExp.TrialScore);
+            Assert.False(tcw.myExp.bTrainingMode);
+
+            Cursor.Position = new System.Drawing.Point(0, 0);
+            tcw.buttonTrials.PerformClick();
+            Assert.Equal("Trial 1 / 3", tcw.labelTrials.Text);
+            Session.Answer(tcw.myExp, 2, 0, 1);
+            Session.WaitForEnd(tcw);
+
+            string[][] rows = Session.Csv(data);
+            Assert.Equal(6, rows.Length);
+            Assert.Equal("Score: 3   Timeouts: 0", tcw.labelFigures.Text);
+        }
+
+        [Fact]
+        public void TrialWithNoSelectionTimesOut()
+        {
+            string data = Session.NewDataFolder();
+            string xml = Session.Variant("examples/MultipleChoice.xml", data, "<TrialTimeout>10<", "<TrialTimeout>1<");
+            TestControlWindow tcw = Session.Start(xml, data);
+            Cursor.Position = new System.Drawing.Point(0, 0);
+            tcw.buttonTrials.PerformClick();
+            Session.WaitFor(() => tcw.myExp.ActualTrialNumber == 1);
+            Session.PointAt(tcw.myExp, 0);
+            Session.WaitFor(() => tcw.myExp.ActualTrialNumber == 2);
+            Session.PointAt(tcw.myExp, 1);
+            Session.WaitForEnd(tcw);
+
+            string[][] rows = Session.Csv(data);
+            Assert.Equal(new[] { "T", "000", "Timeout" }, new[] { rows[1][2], rows[1][3], rows[1][4] });
+            Assert.Equal(4, rows.Length);
+            Assert.Equal("Score: 2   Timeouts: 1", tcw.labelFigures.Text);
+        }
+
+        [Fact]
+        public void StopEndsTheSessionAndSavesWhatWasCollected()
+        {
+            string data = Session.NewDataFolder();
+            TestControlWindow tcw = Session.Start("examples/MultipleChoice.xml", data);
+            tcw.buttonTrials.PerformClick();
+            Session.Answer(tcw.myExp, 0);
+            Session.WaitFor(() => tcw.myExp.TrialStartTimeList.Count == 2);
+            tcw.buttonStop.PerformClick();
+
+            Assert.True(tcw.buttonStart.Enabled);
+            Assert.False(tcw.myExpW.Visible);
+            string[][] rows = Session.Csv(data);
+            Assert.Equal(2, rows.Length);
+            Assert.Equal(new[] { "A", "000" }, new[] { rows[1][2], rows[1][3] });
         }
     }
 }

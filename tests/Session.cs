@@ -29,9 +29,11 @@ namespace dralaRo.Tests
             return folder;
         }
 
+        public static TestControlWindow Last;
+
         public static TestControlWindow Start(string xml, string dataFolder, Experiment.InputMode mode = Experiment.InputMode.MouseEmulation)
         {
-            TestControlWindow tcw = new TestControlWindow();
+            TestControlWindow tcw = Last = new TestControlWindow();
             tcw.Show();
             tcw.textBoxExpFile.Text = xml;
             tcw.textBoxSubjectID.Text = "S01";
@@ -60,6 +62,18 @@ namespace dralaRo.Tests
         }
 
         /// <summary>
+        /// A copy of an example with one setting changed, written where the test's data goes.
+        /// </summary>
+        public static string Variant(string xml, string dataFolder, string from, string to)
+        {
+            string copy = Path.Combine(dataFolder, Path.GetFileName(xml));
+            string text = File.ReadAllText(xml);
+            Assert.Contains(from, text);
+            File.WriteAllText(copy, text.Replace(from, to));
+            return copy;
+        }
+
+        /// <summary>
         /// Puts the pointer on the centre of area roi of the trial on screen.
         /// </summary>
         public static void PointAt(Experiment exp, int roi)
@@ -67,6 +81,20 @@ namespace dralaRo.Tests
             WaitFor(() => exp.myROIList.myRoiList.Count > roi);
             RoiListElement r = exp.myROIList.myRoiList[roi];
             Cursor.Position = new Point(r.x0 + r.width / 2, r.y0 + r.height / 2);
+        }
+
+        /// <summary>
+        /// Answers the trial on screen and the ones after it with the areas rois, each once its
+        /// trial has started.
+        /// </summary>
+        public static void Answer(Experiment exp, params int[] rois)
+        {
+            int started = exp.TrialStartTimeList.Count;
+            for (int i = 0; i < rois.Length; i++)
+            {
+                WaitFor(() => exp.TrialStartTimeList.Count == started + i);
+                PointAt(exp, rois[i]);
+            }
         }
 
         /// <summary>
@@ -85,6 +113,23 @@ namespace dralaRo.Tests
             string[] files = Directory.GetFiles(dataFolder, "*.csv", SearchOption.AllDirectories);
             Assert.Single(files);
             return Array.ConvertAll(File.ReadAllLines(files[0]), l => Array.ConvertAll(l.Split(';'), f => f.Trim()));
+        }
+    }
+
+    /// <summary>
+    /// Ends what a test left running, so that the next one starts on a quiet screen.
+    /// </summary>
+    public class SessionTests : IDisposable
+    {
+        public void Dispose()
+        {
+            TestControlWindow tcw = Session.Last;
+            Session.Last = null;
+            if (tcw == null)
+                return;
+            if (tcw.buttonStop.Enabled)
+                tcw.buttonStop.PerformClick();
+            tcw.Close();
         }
     }
 }
