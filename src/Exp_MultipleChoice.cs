@@ -385,7 +385,7 @@ namespace dralaRo
                     myExpW.Invoke(new EventHandler((c, e) => {
 
                         // When area 0 is active the selectable IDs run from 0 to Count-1;
-                        // otherwise they are shifted up by one.
+                        // otherwise they run from 1 to Count-1.
                         if (myROIList.myRoiList[0].bActive)
                         {
                             min_ROI_ID = 0;
@@ -394,7 +394,7 @@ namespace dralaRo
                         else
                         {
                             min_ROI_ID = 1;
-                            max_ROI_ID = myROIList.myRoiList.Count;
+                            max_ROI_ID = myROIList.myRoiList.Count - 1;
                         }
 
                         myTranspLayer.ManageHighlightSelection(myROIList, ROI_Selected, HighlightSelectionColor, iHighlightSelectionSize);

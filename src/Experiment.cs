@@ -438,11 +438,12 @@ namespace dralaRo
 
                         Thread.Sleep(100);
 
-
-                        myExpW.Invoke(new EventHandler(delegate
-                        {
-                            myExpW.HightlightBorder();
-                        }));
+                        // After the last trial EndOfTest has closed the form.
+                        if (!EndOfTrials)
+                            myExpW.Invoke(new EventHandler(delegate
+                            {
+                                myExpW.HightlightBorder();
+                            }));
                         
                         bWaitForSpaceKey = true;
                         break;
@@ -816,12 +817,15 @@ namespace dralaRo
                 ExperimentStartTime = DateTime.Now;
                 if (ExpInputMode == InputMode.Eyetracker)
                 {
-                    // Eye tracker mode needs the control window, because the tracker comes from
-                    // it. In standalone mode myTCW is null, so this line throws.
-                    ET = myTCW.myET;
+                    // The tracker comes from the control window; a standalone session makes its
+                    // own, which shares the same static link.
+                    ET = bStandAlone ? new EyeTracker(myLog) : myTCW.myET;
 
-                    bTopLevel = myTCW.TopLevel;
-                    bTopMost = myTCW.TopMost;
+                    if (!bStandAlone)
+                    {
+                        bTopLevel = myTCW.TopLevel;
+                        bTopMost = myTCW.TopMost;
+                    }
                     bExpWin_TopLevel = myExpW.TopLevel;
                     bExpWin_TopMost = myExpW.TopMost;
 

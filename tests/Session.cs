@@ -62,14 +62,15 @@ namespace dralaRo.Tests
         }
 
         /// <summary>
-        /// A copy of an example with one setting changed, written where the test's data goes.
+        /// A copy of an example with the first place of a setting changed, written where the test's data goes.
         /// </summary>
         public static string Variant(string xml, string dataFolder, string from, string to)
         {
             string copy = Path.Combine(dataFolder, Path.GetFileName(xml));
             string text = File.ReadAllText(xml);
-            Assert.Contains(from, text);
-            File.WriteAllText(copy, text.Replace(from, to));
+            int at = text.IndexOf(from);
+            Assert.True(at >= 0);
+            File.WriteAllText(copy, text.Substring(0, at) + to + text.Substring(at + from.Length));
             return copy;
         }
 
