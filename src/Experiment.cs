@@ -705,10 +705,11 @@ namespace dralaRo
 
 
                 break;
-            // Touch mode leaves the coordinates at 0,0 here, so touch selection must be resolved
-            // elsewhere.
+            // A touch moves the pointer and holds the left button down, so the pointer is read
+            // as in mouse emulation while the button is held; otherwise the coordinates stay 0,0.
             case InputMode.Touch:
-
+                if ((Control.MouseButtons & MouseButtons.Left) == MouseButtons.Left)
+                    goto case InputMode.MouseEmulation;
                 break;
 
             }
@@ -829,7 +830,7 @@ namespace dralaRo
                     bExpWin_TopLevel = myExpW.TopLevel;
                     bExpWin_TopMost = myExpW.TopMost;
 
-                    ET.ConnectEyelink(EDFFilename, ScreenWidth, ScreenHeight, ExperimentType == _ExperimentType.Saccade, ActualTrialNumber);
+                    bEyelinkConnected = ET.ConnectEyelink(EDFFilename, ScreenWidth, ScreenHeight, ExperimentType == _ExperimentType.Saccade, ActualTrialNumber);
 
                     if (bUseSkipTechnique)
                     {

@@ -26,7 +26,7 @@ namespace dralaRo
             try
             {
                 // EL_EYE_NONE until calibration; UpdateGaze returns no coordinates until
-                // CalibrateEyelink sets the eye.
+                // CalibrateEyelink or StartRecording sets the eye.
                 eye = SREYELINKLib.EL_EYE.EL_EYE_NONE;
                 elutil = new SREYELINKLib.EyeLinkUtilClass();
                 el = new SREYELINKLib.EyeLinkClass();
@@ -348,6 +348,9 @@ namespace dralaRo
 
                 myLog.Log("st = elutil.currentTime();");
                 st = elutil.currentTime();
+
+                // Chosen here too, since calibration can be skipped.
+                eye = (SREYELINKLib.EL_EYE)el.eyeAvailable();
             }
             myLog.Log("Start Recording Trial Data");
         }
