@@ -63,6 +63,7 @@ namespace dralaRo.Tests
                         commands.Add(command);
                     } while (command != exp.PauseOff);
                     Send(sender, command, 9050);
+                    Session.Pump(200);
 
                     Send(sender, "Selection c\n", 9052);
                     Session.WaitFor(() => exp.bWaitForSelectionVerify);
