@@ -545,6 +545,7 @@ namespace dralaRo
                 ActualMoney = DefaultMoney;
                 GivenMoney += DefaultMoney;
                 CGStatus = CardGamblingStatus.LostAllMoney;
+                UpdateCanvas();
                 myExpW.Invalidate();
                 Thread.Sleep(700);
                 
@@ -605,8 +606,7 @@ namespace dralaRo
                 DoNextTrial();
             else
             {
-                // This uses Trials.Count while the limit above uses NumOfTrials.
-                ActualTrialNumber = Trials.Count - 1;
+                ActualTrialNumber = NumOfTrials - 1;
                 EndOfTrials = true;
                 EndOfTest();
             }

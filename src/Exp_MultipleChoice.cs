@@ -249,9 +249,10 @@ namespace dralaRo
                         }
 
 
-                        // Only the image is read here; sTxt is never assigned in this branch, so
-                        // it keeps its empty start value.
+                        // The text is read only for an answer with no image.
                         sImgName = trail_items.Item(i).SelectSingleNode("img").InnerText.ToString();
+                        if (sImgName == "")
+                            sTxt = trail_items.Item(i).SelectSingleNode("text").InnerText.ToString();
 
                         if (sImgName != "")
                         {

@@ -92,6 +92,7 @@ namespace dralaRo
             if (TargetShape == "Image")
             {
                 TargetImage = xmldoc.SelectSingleNode("Experiment/TargetImage").InnerText.ToString();
+                myExpW.ImageTarget = Image.FromFile(sImagePath + TargetImage);
             }
             else
             {
@@ -425,6 +426,8 @@ namespace dralaRo
             int t = 0;
             int n_trials;
             int i;
+
+            PosSequenceList.Clear();
 
             if (bTrainingMode ==true)  n_trials = TrainingTrials.Count; else  n_trials = Trials.Count;
             for (i = 0; i < n_trials; i++)

@@ -561,9 +561,7 @@ namespace dralaRo
                 case 1:
                     if (CorrectCardsCounter == 0)
                     {
-                        // A match with no attribute (Rule.None) also passes this test and becomes
-                        // RuleArray[1].
-                        if (ActualRule != RuleArray[0])
+                        if (ActualRule != RuleArray[0] && ActualRule != Rule.None)
                         {
                             RuleArray[1] = ActualRule;
                             CorrectCardsCounter++;
