@@ -42,7 +42,6 @@ namespace SREYELINKLib
     public class EyeLink
     {
         private bool bConnected = false;
-        private bool bRecording = false;
         private StringBuilder DataRecord = new StringBuilder();
 
         public void open(string address, int busy)
@@ -53,7 +52,6 @@ namespace SREYELINKLib
         public void close()
         {
             bConnected = false;
-            bRecording = false;
         }
 
         public bool isConnected()
@@ -97,12 +95,10 @@ namespace SREYELINKLib
 
         public void startRecording(bool fileSamples, bool fileEvents, bool linkSamples, bool linkEvents)
         {
-            bRecording = true;
         }
 
         public void stopRecording()
         {
-            bRecording = false;
         }
 
         public void receiveDataFile(string src, string dest)
