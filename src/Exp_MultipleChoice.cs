@@ -501,6 +501,11 @@ namespace dralaRo
                     }
                 }
             } 
+            else if (ExpInputMode != InputMode.P300Speller)
+            {
+                TimeoutTimer.Start();
+                StartPeriodicTimer();
+            }
         }
     }
 }

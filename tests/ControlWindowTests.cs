@@ -28,6 +28,24 @@ namespace dralaRo.Tests
         }
 
         [Fact]
+        public void TrialWithTwoSelectionsGoesOnAfterItsFirst()
+        {
+            string data = Session.NewDataFolder();
+            TestControlWindow tcw = Session.Start("tests/MultipleSelections.xml", data);
+            Exp_MultipleChoice exp = (Exp_MultipleChoice)tcw.myExp;
+            tcw.buttonTrials.PerformClick();
+            Session.PointAt(exp, 0);
+            Session.WaitFor(() => exp.ActTrialNumOfSelections == 1);
+            Session.Answer(exp, 1, 0);
+            Session.WaitForEnd(tcw);
+
+            string[][] rows = Session.Csv(data);
+            Assert.Equal(3, rows.Length);
+            Assert.Equal(new[] { "B", "003" }, new[] { rows[1][2], rows[1][3] });
+            Assert.Equal(new[] { "A", "001" }, new[] { rows[2][2], rows[2][3] });
+        }
+
+        [Fact]
         public void TrainingThenScoreScreenThenRealTrials()
         {
             string data = Session.NewDataFolder();
