@@ -49,12 +49,20 @@ namespace dralaRo
         }
 
         /// <summary>
-        /// The experiment class that the XML's Type names; null for any other type.
+        /// The experiment class that the XML's Type names; null for any other type, or for a file
+        /// that cannot be read.
         /// </summary>
         public static Type ExperimentClass(string ExpFileName)
         {
             XmlDocument xml_settings = new XmlDocument();
-            xml_settings.Load(ExpFileName);
+            try
+            {
+                xml_settings.Load(ExpFileName);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
 
             switch (xml_settings.SelectSingleNode("Experiment/Type").InnerText)
             {

@@ -27,6 +27,13 @@ namespace dralaRo.Tests
             Assert.All(new[] { rows[1], rows[2], rows[3] }, r => Assert.Equal("C", r[2]));
         }
 
+        [Fact]
+        public void ExperimentFileThatCannotBeReadHasNoClass()
+        {
+            Assert.Null(Program.ExperimentClass(""));
+            Assert.Null(Program.ExperimentClass("examples/none.xml"));
+        }
+
         /// <summary>
         /// The test plays BCI2000: it answers on loopback UDP and presses the keys that the person
         /// presses at the stimulus window.
