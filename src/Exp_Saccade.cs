@@ -165,6 +165,7 @@ namespace dralaRo
             public override void TimeoutTimer_Elapsed(Object obj, EventArgs e)
             {
                 TimeoutTimer.Stop();
+                StopPeriodicTimer();
                 myExpW.ClearScreen();
                 myExpW.Invalidate();
                 System.Diagnostics.Process myProcess = System.Diagnostics.Process.GetCurrentProcess();
@@ -261,10 +262,8 @@ namespace dralaRo
                         //Eyetracker Data Update
                         try
                         {
-                            // iX/iY stay 0 if no sample is available, yet bNewData is still set,
-                            // so a missing sample after real data can look like a large jump.
-                            ET.UpdateGaze(ref iX, ref iY);
-                            bNewData = true;
+                            // A tick with no sample brings no new data.
+                            bNewData = ET.UpdateGaze(ref iX, ref iY);
                         }
                         catch (Exception ex)
                         {
@@ -278,7 +277,8 @@ namespace dralaRo
                         break;
                 }
 
-                if (bNewData)
+                // Samples before the stimulus onset of this trial are not scored.
+                if (bNewData && dtCurrTime >= this.TriggerAppearTime)
                 {
                     // -1000 marks "no previous sample in this trial"; the first sample only seeds
                     // last_x.
@@ -295,9 +295,7 @@ namespace dralaRo
                             {
                                 this.SaccadeThreshCrossTime = dtCurrTime;
                                 if (this.TriggerSide == Exp_Saccade.LEFT) this.sTrialOutcome = "A"; else this.sTrialOutcome = "S";
-                                // Latency is measured from stimulus onset. A jump before onset
-                                // uses the previous trial's TriggerAppearTime and can give a
-                                // negative or meaningless value.
+                                // Latency is measured from stimulus onset.
                                 this.iTrialValue = (int)(this.SaccadeThreshCrossTime - this.TriggerAppearTime).TotalMilliseconds;
                                 
                                 // The score rises only when the direction matches the cue type,
@@ -330,6 +328,7 @@ namespace dralaRo
             public override void Custom_DoNextTrial() //Called from DoNextTrial
             {
                 this.SaccadeThreshCrossTime = DateTime.MinValue;
+                this.TriggerAppearTime = DateTime.MaxValue;
                 this.last_x = -1000;
                 this.sTrialOutcome = "N";
                 this.iTrialValue = 0;

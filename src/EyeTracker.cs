@@ -265,10 +265,10 @@ namespace dralaRo
             }
         }
         /// <summary>
-        /// Leaves act_x/act_y untouched when there is no sample or no eye selected. For binocular
-        /// data the right eye is used.
+        /// Leaves act_x/act_y untouched and returns false when there is no sample or no eye
+        /// selected. For binocular data the right eye is used.
         /// </summary>
-        public void UpdateGaze(ref int act_x, ref int act_y)
+        public bool UpdateGaze(ref int act_x, ref int act_y)
         {
             float act_x_f, act_y_f;
             act_x_f = 0; act_y_f = 0;
@@ -291,6 +291,7 @@ namespace dralaRo
                     }
                 }
             }
+            return newestsample != null && eye != SREYELINKLib.EL_EYE.EL_EYE_NONE;
         }
         public void TestEyelinkCalibration(int ScreenWidth, int ScreenHeight, int iColorCounter)
         {

@@ -38,17 +38,20 @@ namespace dralaRo.Tests
             Session.Pump(500 + 300);
             Cursor.Position = new Point(exp.ScreenWidth / 2 + 300, exp.ScreenHeight / 2);
             Session.WaitFor(() => exp.ActualTrialNumber == 1 && exp.SaccadeThreshCrossTime == DateTime.MinValue);
-            Session.Pump(500 + 700 + 300);
+            // A jump during the fixation delay is not the answer; the one after the onset is.
+            Session.Pump(500 + 300);
             Cursor.Position = new Point(exp.ScreenWidth / 2, exp.ScreenHeight / 2);
+            Session.Pump(400 + 300);
+            Cursor.Position = new Point(exp.ScreenWidth / 2 + 300, exp.ScreenHeight / 2);
             Session.WaitForEnd(tcw);
 
             string[][] rows = Session.Csv(data);
             Assert.Equal(3, rows.Length);
             Assert.Equal(new[] { "S", "500-S-R" }, new[] { rows[1][2], rows[1][4] });
-            Assert.Equal(new[] { "S", "700-A-L" }, new[] { rows[2][2], rows[2][4] });
+            Assert.Equal(new[] { "A", "700-A-L" }, new[] { rows[2][2], rows[2][4] });
             Assert.InRange(int.Parse(rows[1][3]), 1, 1000);
             Assert.InRange(int.Parse(rows[2][3]), 1, 1000);
-            Assert.Equal("Score: 1   Timeouts: 0", tcw.labelFigures.Text);
+            Assert.Equal("Score: 2   Timeouts: 0", tcw.labelFigures.Text);
         }
 
         [Fact]
