@@ -149,8 +149,7 @@ namespace dralaRo
             int x, y, w, h, i, sy, text_width,ss,ii,margin;
             string sx, sy_, itemFile;
             string msg = "", basic_item = "";
-            // The mutex is released only at the end of the try block. If anything throws before
-            // that point, the mutex stays owned by this thread.
+            // The mutex is released in finally, so an error while drawing does not leave it owned.
             UpdateCanvasMtx.WaitOne();
             Graphics myCanvas = Graphics.FromImage(WorkingCanvas);
             myCanvas.Clear(bkgrnd);
@@ -175,10 +174,11 @@ namespace dralaRo
                         sy_ = ROIs.Item(i).SelectSingleNode("y").InnerText.ToString();
                         x = int.Parse(sx.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
                         y = int.Parse(sy_.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
-                        // The ROI centre is given as a percentage of the screen. For example, x=25
+                        // The ROI centre is a percentage of the screen when it has a percent sign,
+                        // as in UpdateConstantROIList, and otherwise in pixels. For example, x=25%
                         // on a 1920-pixel screen gives ss=480.
-                        ss = x * ScreenWidth / 100;
-                        ii = y * ScreenHeight / 100;
+                        ss = sx.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol) ? x * ScreenWidth / 100 : x;
+                        ii = sy_.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol) ? y * ScreenHeight / 100 : y;
 
                         if(bEyelinkConnected)
                         {
@@ -199,7 +199,7 @@ namespace dralaRo
                             myCanvas.DrawImageUnscaled(myItem, x, y);
                             if(bEyelinkConnected)
                                 ET.SendMessage("!V IMGLOAD TOP_LEFT " + sImagePath + itemFile + " " + x.ToString() + " " + y.ToString());
-                        
+                            myItem.Dispose();
                         }
                         else
                         {
@@ -315,12 +315,16 @@ namespace dralaRo
 
                 myCanvas.Dispose();
                 myExpW.CopyImage(WorkingCanvas);
-                UpdateCanvasMtx.ReleaseMutex();
             }
             catch (Exception e)
             {
+                myCanvas.Dispose();
                 MessageBox.Show("Update Canvas Error: " + e.Message.ToString() + "\r\n" + e.StackTrace);
 
+            }
+            finally
+            {
+                UpdateCanvasMtx.ReleaseMutex();
             }
         }
 
@@ -632,8 +636,7 @@ namespace dralaRo
                 }
 
                 
-                // Pixel coordinates are accepted here without a percent sign. UpdateCanvas always
-                // treats them as percentages.
+                // Pixel coordinates are accepted without a percent sign.
                 for (i = 0; i < ROIs.Count; i++)
                 {
                     w = int.Parse(ROIs.Item(i).SelectSingleNode("w").InnerText.ToString());

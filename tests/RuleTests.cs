@@ -48,6 +48,18 @@ namespace dralaRo.Tests
         }
 
         [Fact]
+        public void WisconsinWrongAnswerRestartsThePhaseCountWhenSetTo()
+        {
+            string data = Session.NewDataFolder();
+            string xml = Session.Variant("examples/Wisconsin.xml", data, "<ResetCounterOnWrongAnswerReset>false<", "<ResetCounterOnWrongAnswerReset>true<");
+            Exp_Wisconsin exp = (Exp_Wisconsin)Session.Start(xml, data).myExp;
+
+            Assert.True(exp.CheckActualRule("circle-red-2.png", 1));
+            Assert.False(exp.CheckActualRule("circle-red-2.png", 4));
+            Assert.Equal(0, exp.CorrectCardsCounter);
+        }
+
+        [Fact]
         public void GamblingSessionWhoseLastTrialTimesOutSavesItsCsv()
         {
             string data = Session.NewDataFolder();
@@ -83,7 +95,7 @@ namespace dralaRo.Tests
         }
 
         [Fact]
-        public void VariableAreaTextAnswerIsDrawn()
+        public void VariableAreaAnswersAreDrawnInTheirAreas()
         {
             TestControlWindow tcw = Session.Start("tests/VariableAreas.xml", Session.NewDataFolder());
             Experiment exp = tcw.myExp;
@@ -91,6 +103,26 @@ namespace dralaRo.Tests
 
             Assert.True(Lit(tcw.myExpW, new Rectangle(exp.ScreenWidth * 30 / 100 - 100, exp.ScreenHeight / 2 - 50, 200, 100)) > 0);
             Assert.Equal(2, exp.myROIList.myRoiList.Count);
+            // The picture file is smaller than its area and is stretched over the whole area.
+            RoiListElement picture = exp.myROIList.myRoiList[1];
+            Assert.Equal(20 * 20, Lit(tcw.myExpW, new Rectangle(picture.x0 + 2, picture.y0 + 2, 20, 20)));
+        }
+
+        [Fact]
+        public void GamblingDeckPlacedInPixelsIsDrawnWhereItIsSelected()
+        {
+            string data = Session.NewDataFolder();
+            string xml = Session.Variant("examples/CardGambling.xml", data, "<x>20%</x><y>35%</y>", "<x>200</x><y>250</y>");
+            Cursor.Position = new Point(0, 0);
+            TestControlWindow tcw = Session.Start(xml, data);
+            tcw.buttonTrials.PerformClick();
+
+            RoiListElement deck = tcw.myExp.myROIList.myRoiList[0];
+            tcw.myExpW.CopyBackCanvas();
+            tcw.myExpW.LockCanvasUserCopy();
+            Color centre = tcw.myExpW.CanvasUserCopy.GetPixel(deck.x0 + deck.width / 2, deck.y0 + deck.height / 2);
+            tcw.myExpW.UnlockCanvasUserCopy();
+            Assert.Equal(Color.FromArgb(0, 0, 160).ToArgb(), centre.ToArgb());
         }
 
         [Fact]
