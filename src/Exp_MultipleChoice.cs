@@ -56,6 +56,7 @@ namespace dralaRo
         /// </summary>
         public override void Custom_DoNextTrial(){
             SumVal = 0.0;
+            ActTrialNumOfSelections = 0;
 
             if (UpdateSpellerMenu)
             {
@@ -153,13 +154,13 @@ namespace dralaRo
                             Image im = Image.FromFile(sImagePath + sImgName);
                             pw = im.Width;
                             ph = im.Height;
-                            // The offset uses the file's own pixel size while drawing stretches to
-                            // width x height, so the top-left corner matches the area only when
-                            // the two sizes are equal.
-                            x = x - pw / 2;
-                            y = y - ph / 2;
+                            // The image is stretched to width x height, so its top-left corner is
+                            // the area's whatever the file's own pixel size.
+                            x = x - width / 2;
+                            y = y - height / 2;
 
                             g.DrawImage(im, x, y, width, height);
+                            im.Dispose();
                             if (bEyelinkConnected)
                             {
                                 // The tracker receives the same top-left corner the image was
@@ -190,6 +191,8 @@ namespace dralaRo
                                 //  Draw string to screen.
                                 SolidBrush myBrush = new SolidBrush(frgrnd);
                                 g.DrawString(sTxt, myfont, myBrush, drawRect, drawFormat);
+                                myBrush.Dispose();
+                                drawFormat.Dispose();
                             }
                             finally
                             {
@@ -201,8 +204,8 @@ namespace dralaRo
 
                     g.Dispose();
                     myExpW.CopyImage(WorkingCanvas);
-                    // If anything throws after WaitOne, the catch below runs without releasing the
-                    // mutex.
+                    // Anything that throws after WaitOne reaches the catch below, which releases
+                    // the mutex.
                     UpdateCanvasMtx.ReleaseMutex();
 
                 }
@@ -259,10 +262,11 @@ namespace dralaRo
                             Image im = Image.FromFile(sImagePath + sImgName);
                             pw = im.Width;
                             ph = im.Height;
-                            x = x - pw / 2;
-                            y = y - ph / 2;
+                            x = x - width / 2;
+                            y = y - height / 2;
 
                             g.DrawImage(im, x, y, width, height);
+                            im.Dispose();
                             if (bEyelinkConnected)
                             {
                                 ET.SendMessage("!V IMGLOAD TOP_LEFT " + sImagePath + sImgName + " " + x + " " + y);
@@ -290,6 +294,8 @@ namespace dralaRo
                                 //  Draw string to screen.
                                 SolidBrush myBrush = new SolidBrush(frgrnd);
                                 g.DrawString(sTxt, myfont, myBrush, drawRect, drawFormat);
+                                myBrush.Dispose();
+                                drawFormat.Dispose();
                             }
                             finally
                             {
@@ -306,6 +312,7 @@ namespace dralaRo
             }
             catch (Exception e)
             {
+                UpdateCanvasMtx.ReleaseMutex();
                 // Errors are shown to the operator rather than thrown, so the trial goes on with
                 // whatever was drawn.
                 MessageBox.Show("Update Canvas Error: " + e.Message.ToString() + "\r\n" + e.StackTrace);
@@ -467,7 +474,7 @@ namespace dralaRo
 
             ActTrialNumOfSelections++;
 
-            // The counter is zeroed only when the quota is reached; a timeout leaves it as it is.
+            // The counter is zeroed when the quota is reached and at the start of every trial.
             if (ActTrialNumOfSelections >= MaxSelectionsPerTrial)
             {
                 ActTrialNumOfSelections = 0;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
@@ -43,6 +44,29 @@ namespace dralaRo.Tests
             Assert.Equal(3, rows.Length);
             Assert.Equal(new[] { "B", "003" }, new[] { rows[1][2], rows[1][3] });
             Assert.Equal(new[] { "A", "001" }, new[] { rows[2][2], rows[2][3] });
+        }
+
+        [Fact]
+        public void TrialThatTimesOutAfterOneOfItsSelectionsLeavesTheNextItsOwnQuota()
+        {
+            string data = Session.NewDataFolder();
+            Session.Variant("tests/MultipleSelections.xml", data, "<TrialTimeout>10<", "<TrialTimeout>2<");
+            string xml = Session.Variant(Path.Combine(data, "MultipleSelections.xml"), data, "<SelectionsPerTrial>1<", "<SelectionsPerTrial>2<");
+            TestControlWindow tcw = Session.Start(xml, data);
+            Exp_MultipleChoice exp = (Exp_MultipleChoice)tcw.myExp;
+            tcw.buttonTrials.PerformClick();
+            Session.PointAt(exp, 0);
+            Session.WaitFor(() => exp.ActTrialNumOfSelections == 1);
+            Cursor.Position = new System.Drawing.Point(0, 0);
+            Session.WaitFor(() => exp.TrialStartTimeList.Count == 2);
+            Session.PointAt(exp, 0);
+            Session.WaitFor(() => exp.SumVal > 0);
+            Session.PointAt(exp, 1);
+            Session.WaitForEnd(tcw);
+
+            string[][] rows = Session.Csv(data);
+            Assert.Equal(3, rows.Length);
+            Assert.Equal(new[] { "T", "B" }, new[] { rows[1][2], rows[2][2] });
         }
 
         [Fact]
