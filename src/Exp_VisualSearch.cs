@@ -44,7 +44,7 @@ namespace dralaRo
 			{
 				Image img = Image.FromFile(sImagePath + stimulus);
 				userGraphics.DrawImageUnscaled(img, 0, 0);
-				
+				img.Dispose();
 			}
 
 			userGraphics.Dispose();

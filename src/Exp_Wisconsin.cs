@@ -522,7 +522,8 @@ namespace dralaRo
         /// Scores one choice against the rule for the current phase and advances the counters.
         /// Phase 0 fixes its rule from the first card that matches on any attribute; phase 1 fixes
         /// its rule from the first match on an attribute other than phase 0's. Later phases check
-        /// against RuleArray. A wrong answer here never resets CorrectCardsCounter.
+        /// against RuleArray. A wrong answer resets CorrectCardsCounter when
+        /// ResetCounterOnWrongAnswerReset is set.
         /// </summary>
         public bool CheckActualRule(string NewCardName, int NewSelection)
         {
@@ -615,6 +616,9 @@ namespace dralaRo
                     bCorrect = false;
                     break;
             }
+
+            if (!bCorrect && ResetCounterOnWrongAnswerReset)
+                CorrectCardsCounter = 0;
 
             // Six correct answers under one rule end that phase. After the sixth phase the test is
             // flagged complete and the phase counter goes back to 0; otherwise the next answer
