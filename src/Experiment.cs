@@ -78,10 +78,9 @@ namespace dralaRo
                 myTCW = null;
                 bStandAlone = true;
 
-                // The checks run in this order, so any mode containing "et" (for example "p300
-                // speller settings") is taken as eye tracker. If nothing matches, the mode stays
-                // at the enum default, MouseEmulation.
-                if (sInputMode.ToLower().Contains("eyetracking") || sInputMode.ToLower().Contains("eyetracker") || sInputMode.ToLower().Contains("et"))
+                // The checks run in this order; "et" on its own also means eye tracker. If nothing
+                // matches, the mode stays at the enum default, MouseEmulation.
+                if (sInputMode.ToLower().Contains("eyetracking") || sInputMode.ToLower().Contains("eyetracker") || sInputMode.ToLower() == "et")
                 {
                     ExpInputMode = InputMode.Eyetracker;
                 }
@@ -308,20 +307,22 @@ namespace dralaRo
 
                     int iSelected;
                     // A single letter from the speller maps to its position in this 21-letter
-                    // string, so "a" is 0 and "c" is 2. Anything else is parsed as a number and
-                    // throws if it isn't numeric. An empty token is contained in any string, so it
-                    // maps to index 0.
+                    // string, so "a" is 0 and "c" is 2. Anything else is parsed as a number, and a
+                    // token that is not one is out of range. An empty token is contained in any
+                    // string, so it maps to index 0.
                     if ("abcdefghilmnopqrstuvz".Contains(sTempBuffer.ToLower()))
                         iSelected = "abcdefghilmnopqrstuvz".IndexOf(sTempBuffer.ToLower());
-                    else 
-                        iSelected = int.Parse(sTempBuffer);
+                    else if (!int.TryParse(sTempBuffer, out iSelected))
+                        iSelected = -1;
 
-                    // An out-of-range selection is dropped and the socket re-armed. Without
-                    // re-arming, no further speller selections would ever arrive.
+                    // An out-of-range selection is dropped and the speller resumed as after a
+                    // space key, so that the pause-off echo re-arms the destination socket.
+                    // Without that, no further speller selections would ever arrive.
                     if (iSelected < 0 || iSelected >= myROIList.myRoiList.Count)
                     {
+                        SendUDPString(PauseOff);
                         Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
-                        socket.BeginReceiveFrom(databuffer, 0, databuffer.Length, SocketFlags.None, ref Remote, new AsyncCallback(OnReceiveFromDestinationAddress), socket);
+                        SkFromConnOut.BeginReceiveFrom(databuffer, 0, databuffer.Length, SocketFlags.None, ref Remote, new AsyncCallback(OnReceiveFromConnectorOutput), SkFromConnOut);
                         return;
                     }
 
@@ -809,6 +810,7 @@ namespace dralaRo
 
                 if (myResultList == null) myResultList = new List<ResultListElement>();
                 else myResultList.Clear();
+                TrialStartTimeList.Clear();
 
 
                 CustomInit();
@@ -857,8 +859,7 @@ namespace dralaRo
                         bTrainingAvailable = true;
 
                 // Timeout is in seconds, so a TrialTimeout of 10 in the XML gives 10000 ms. The
-                // Elapsed handler is added on every call, so calling this method twice without
-                // StopExperiment fires the timeout twice.
+                // Elapsed handler is added on every call; StopExperiment and EndOfTest remove it.
                 TimeoutTimer.Interval = Timeout * 1000;
                 TimeoutTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.TimeoutTimer_Elapsed);
 
@@ -1108,6 +1109,7 @@ namespace dralaRo
 
                         img = Image.FromFile(sImagePath + fn);
                         g.DrawImage(img, _xi, _yi, wi, hi);
+                        img.Dispose();
 
                     }
 
@@ -1118,7 +1120,6 @@ namespace dralaRo
 
 
                 myExpW.CopyCanvas();
-                myExpW.UnlockCanvasUserCopy();
 
                 if (bUseAudioInstructions)
                 {
@@ -1132,6 +1133,10 @@ namespace dralaRo
                 myLog.Log("ShowInitialInstructions error : " + e.Message + " " + e.Source);
 
                 MessageBox.Show("ShowInitialInstructions error : " + e.Message + " " + e.Source);
+            }
+            finally
+            {
+                myExpW.UnlockCanvasUserCopy();
             }
 
         }
@@ -1362,6 +1367,8 @@ namespace dralaRo
 
             exp_status = ExperimentStatus.Ending;
 
+            TimeoutTimer.Elapsed -= new System.Timers.ElapsedEventHandler(this.TimeoutTimer_Elapsed);
+
             if (ExpInputMode == InputMode.P300Speller)
             {
                 SendUDPString(sEnd);
@@ -1405,7 +1412,7 @@ namespace dralaRo
         /// </summary>
         public void SaveCSVFile(string filename)
         {
-            TextWriter st;
+            TextWriter st = null;
             int sq = 0;
             int iq = 0;
             try
@@ -1470,6 +1477,8 @@ namespace dralaRo
             }
             catch (Exception err)
             {
+                // The rows written so far are kept.
+                if (st != null) st.Close();
                 MessageBox.Show("Save CSV file error: " + err.Message);
             }
         }

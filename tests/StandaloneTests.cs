@@ -62,15 +62,14 @@ namespace dralaRo.Tests
                 {
                     Session.WaitFor(() => exp.bWaitForSpaceKey);
                     exp.OnKeyDown(expw, new KeyEventArgs(Keys.Space));
-                    string command;
-                    do
+                    EchoPauseOff(bci, sender, commands, exp.PauseOff);
+                    if (trial == 0)
                     {
-                        IPEndPoint from = null;
-                        command = Encoding.ASCII.GetString(bci.Receive(ref from));
-                        commands.Add(command);
-                    } while (command != exp.PauseOff);
-                    Send(sender, command, 9050);
-                    Session.Pump(200);
+                        // A token that is neither a letter of the speller nor a number is dropped,
+                        // and the speller goes on.
+                        Send(sender, "Selection k\n", 9052);
+                        EchoPauseOff(bci, sender, commands, exp.PauseOff);
+                    }
 
                     Send(sender, "Selection c\n", 9052);
                     Session.WaitFor(() => exp.bWaitForSelectionVerify);
@@ -93,6 +92,22 @@ namespace dralaRo.Tests
             Assert.Equal(4, rows.Length);
             Assert.All(new[] { rows[1], rows[2], rows[3] }, r => Assert.Equal("B; C", r[3] + "; " + r[5]));
             Assert.Equal("001", rows[3][4]);
+        }
+
+        /// <summary>
+        /// Reads the program's commands up to its pause-off and echoes that, as the speller does.
+        /// </summary>
+        static void EchoPauseOff(UdpClient bci, UdpClient sender, List<string> commands, string pauseOff)
+        {
+            string command;
+            do
+            {
+                IPEndPoint from = null;
+                command = Encoding.ASCII.GetString(bci.Receive(ref from));
+                commands.Add(command);
+            } while (command != pauseOff);
+            Send(sender, command, 9050);
+            Session.Pump(200);
         }
 
         static void Send(UdpClient sender, string text, int port)
