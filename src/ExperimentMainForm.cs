@@ -202,7 +202,8 @@ namespace dralaRo
            Graphics g = TransparentPanel.CreateGraphics();
            // Clears to the form's BackColor rather than the panel's transparent colour.
            g.Clear(this.BackColor);
-           g.DrawRectangle(new Pen(sel_color, (float)sel_size), x, y, w, h);
+           using (Pen pen = new Pen(sel_color, (float)sel_size))
+               g.DrawRectangle(pen, x, y, w, h);
 
             g.Dispose() ;
 
@@ -266,13 +267,13 @@ namespace dralaRo
         }
 
         /// <summary>
-        /// Lock order is Canvas then CanvasUserCopy. CopyBackCanvas takes them in the reverse
-        /// order, so running the two at the same time on different threads can deadlock.
+        /// Lock order is CanvasUserCopy then Canvas, as in CopyBackCanvas and in the callers that
+        /// hold CanvasUserCopy already.
         /// </summary>
         public void CopyCanvas()
         {
-            CanvasMutex.WaitOne();
             CanvasUserCopyMutex.WaitOne();
+            CanvasMutex.WaitOne();
 
             Graphics g = Graphics.FromImage(Canvas);
             // Unscaled copy from the origin. Both bitmaps come from the same working-area size, so
@@ -280,9 +281,9 @@ namespace dralaRo
             g.DrawImageUnscaled(CanvasUserCopy, 0, 0);
             g.Dispose();
 
-            CanvasUserCopyMutex.ReleaseMutex();
-
             CanvasMutex.ReleaseMutex();
+
+            CanvasUserCopyMutex.ReleaseMutex();
         }
 
         public void CopyImage(Image img)
@@ -297,7 +298,7 @@ namespace dralaRo
         }
 
         /// <summary>
-        /// Takes CanvasUserCopy first, then Canvas. This is the opposite order from CopyCanvas.
+        /// Takes CanvasUserCopy first, then Canvas, the same order as CopyCanvas.
         /// </summary>
         public void CopyBackCanvas()
         {
@@ -404,7 +405,8 @@ namespace dralaRo
         {
             CanvasMutex.WaitOne();
             Graphics g = Graphics.FromImage(Canvas);
-            g.DrawRectangle(new Pen(Color.White, 30), 15, 15, this.Width - 30, this.Height - 30);
+            using (Pen pen = new Pen(Color.White, 30))
+                g.DrawRectangle(pen, 15, 15, this.Width - 30, this.Height - 30);
             g.Dispose();
             Invalidate();
             CanvasMutex.ReleaseMutex();
@@ -418,7 +420,8 @@ namespace dralaRo
         {
             CanvasMutex.WaitOne();
             Graphics g = Graphics.FromImage(Canvas);
-            g.DrawRectangle(new Pen(this.BackColor, 30), 15, 15, this.Width - 30, this.Height - 30);
+            using (Pen pen = new Pen(this.BackColor, 30))
+                g.DrawRectangle(pen, 15, 15, this.Width - 30, this.Height - 30);
             g.Dispose();
             CanvasMutex.ReleaseMutex();
         }
@@ -490,6 +493,7 @@ namespace dralaRo
             g.DrawImageUnscaled(b, xmin, ymin);
             g.Dispose();
             UnlockCanvas();
+            b.Dispose();
 
             Rectangle tmp_r = new Rectangle(xmin, ymin, w, h);
             Invalidate(tmp_r);
@@ -557,8 +561,11 @@ namespace dralaRo
                         // The highlight rectangles are drawn directly on the screen after the
                         // canvas, so they never become part of the canvas bitmap.
                         if (InROIArea.toHighlight)
-                            e.Graphics.DrawRectangle(new Pen(InROIArea.pen_color, InROIArea.pen_size), InROIArea.x, InROIArea.y, InROIArea.w, InROIArea.h);
-                        if (SelectedArea.toHighlight) e.Graphics.DrawRectangle(new Pen(SelectedArea.pen_color, SelectedArea.pen_size), SelectedArea.x, SelectedArea.y, SelectedArea.w, SelectedArea.h);
+                            using (Pen pen = new Pen(InROIArea.pen_color, InROIArea.pen_size))
+                                e.Graphics.DrawRectangle(pen, InROIArea.x, InROIArea.y, InROIArea.w, InROIArea.h);
+                        if (SelectedArea.toHighlight)
+                            using (Pen pen = new Pen(SelectedArea.pen_color, SelectedArea.pen_size))
+                                e.Graphics.DrawRectangle(pen, SelectedArea.x, SelectedArea.y, SelectedArea.w, SelectedArea.h);
                     }
                 }
 

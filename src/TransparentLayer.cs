@@ -136,7 +136,9 @@ namespace dralaRo
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            if (SelectedArea.toHighlight) e.Graphics.DrawRectangle(new Pen(SelectedArea.pen_color, SelectedArea.pen_size), SelectedArea.x, SelectedArea.y, SelectedArea.w, SelectedArea.h);
+            if (SelectedArea.toHighlight)
+                using (Pen pen = new Pen(SelectedArea.pen_color, SelectedArea.pen_size))
+                    e.Graphics.DrawRectangle(pen, SelectedArea.x, SelectedArea.y, SelectedArea.w, SelectedArea.h);
  
             base.OnPaint(e);
         }
@@ -156,7 +158,8 @@ namespace dralaRo
             Graphics g = this.CreateGraphics();            
             g.Clear(this.BackColor);            
             this.Update();
-            g.DrawRectangle(new Pen(c, size), x, y, w, h);
+            using (Pen pen = new Pen(c, size))
+                g.DrawRectangle(pen, x, y, w, h);
             
             // Blocks the calling thread for 500 ms; if that is the UI thread, the window stops
             // responding meanwhile.
@@ -188,7 +191,8 @@ namespace dralaRo
 
             Graphics g = this.CreateGraphics() ;
 
-            g.DrawRectangle(new Pen(c, size), x, y, w, h);
+            using (Pen pen = new Pen(c, size))
+                g.DrawRectangle(pen, x, y, w, h);
             g.Dispose() ;
 
             Thread.Sleep(showtime_ms);            
