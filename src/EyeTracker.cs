@@ -99,7 +99,8 @@ namespace dralaRo
         }
         /// <summary>
         /// Opens, calibrates and drift-corrects in one go. Unlike ConnectEyelink it ignores
-        /// EDFFilename and has no exception handling, so a link failure propagates to the caller.
+        /// EDFFilename (the data file is twt01.edf) and has no exception handling, so a link
+        /// failure propagates to the caller.
         /// </summary>
         public void SuperInitialize(Form myWindowForm, string EDFFilename, int ScreenWidth, int ScreenHeight, bool IsSaccade, int ActualTrialNumber)
         {
@@ -109,6 +110,7 @@ namespace dralaRo
 
             myLog.Log("trying openDataFile");
             el.openDataFile("twt01.edf");
+            myEDFFilename = "twt01.edf";
 
             myLog.Log("trying el.sendCommand(''link_sample_data  = LEFT,RIGHT,GAZE'');");
             el.sendCommand("link_sample_data  = LEFT,RIGHT,GAZE");
@@ -363,8 +365,8 @@ namespace dralaRo
                 try
                 {
                     el.stopRecording();
-                    // Copies the data file opened in ConnectEyelink to Filename on this machine;
-                    // this needs ConnectEyelink to have run first.
+                    // Copies the data file opened in ConnectEyelink or SuperInitialize to Filename
+                    // on this machine; this needs one of them to have run first.
                     if (bSaveFile) el.receiveDataFile(myEDFFilename, Filename);
                 }
                 catch (Exception err)

@@ -152,9 +152,9 @@ namespace dralaRo
                 }
 
 
-                // The counter wraps at NumStepForSelection, which has to equal the element's
-                // buffer size to stay in range.
-                if (++roi_elem.RoiSelArrayCounter >= NumStepForSelection)
+                // The counter wraps at the element's own buffer size, which an area made before
+                // UpdateParameters keeps.
+                if (++roi_elem.RoiSelArrayCounter >= roi_elem.ROISelectedArray.Length)
                     roi_elem.RoiSelArrayCounter = 0;
 
                 index++;
