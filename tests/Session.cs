@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -114,6 +116,50 @@ namespace dralaRo.Tests
             string[] files = Directory.GetFiles(dataFolder, "*.csv", SearchOption.AllDirectories);
             Assert.Single(files);
             return Array.ConvertAll(File.ReadAllLines(files[0]), l => Array.ConvertAll(l.Split(';'), f => f.Trim()));
+        }
+    }
+
+    /// <summary>
+    /// Answers each message box that the program shows while it lives, as the operator does with
+    /// its button, and counts them.
+    /// </summary>
+    public class MessageBoxAnswerer : IDisposable
+    {
+        public int Answered;
+        volatile bool bStop;
+        Thread answerer;
+
+        public MessageBoxAnswerer()
+        {
+            List<Form> seen = new List<Form>();
+            answerer = new Thread(() =>
+            {
+                while (!bStop)
+                {
+                    Thread.Sleep(50);
+                    try
+                    {
+                        foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>()))
+                            if (f.GetType().Name == "MessageBoxForm" && !seen.Contains(f))
+                            {
+                                f.BeginInvoke(new MethodInvoker(f.Close));
+                                seen.Add(f);
+                                Answered++;
+                            }
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                }
+            });
+            answerer.IsBackground = true;
+            answerer.Start();
+        }
+
+        public void Dispose()
+        {
+            bStop = true;
+            answerer.Join();
         }
     }
 
