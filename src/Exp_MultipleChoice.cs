@@ -83,7 +83,7 @@ namespace dralaRo
         /// tracker is connected, sends it every area and image.
         /// </summary>
         public override void UpdateCanvas(){
-            int cx, cy, height, width, ph, pw, x, y;
+            int cx, cy, height, width, x, y;
             string sx, sy;
             string sImgName = "";
             string sTxt = "";
@@ -152,8 +152,6 @@ namespace dralaRo
                         if (sImgName != "")
                         {
                             Image im = Image.FromFile(sImagePath + sImgName);
-                            pw = im.Width;
-                            ph = im.Height;
                             // The image is stretched to width x height, so its top-left corner is
                             // the area's whatever the file's own pixel size.
                             x = x - width / 2;
@@ -260,8 +258,6 @@ namespace dralaRo
                         if (sImgName != "")
                         {
                             Image im = Image.FromFile(sImagePath + sImgName);
-                            pw = im.Width;
-                            ph = im.Height;
                             x = x - width / 2;
                             y = y - height / 2;
 
