@@ -561,8 +561,8 @@ namespace dralaRo
 
 
             bROISelected = false;
-            // With -1 the gaze module does not choose a random deck for the next trial.
-            ROI_Selected = -1;//Makes GD new roi not be random between 0 o 3;
+            // With NO_ROI the gaze module does not choose a random deck for the next trial.
+            ROI_Selected = RoiList.NO_ROI;//Makes GD new roi not be random between 0 o 3;
 
             if (bEyelinkConnected) ET.SendCommand("TRIAL_RESULT 0");
 

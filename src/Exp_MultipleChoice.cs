@@ -445,7 +445,7 @@ namespace dralaRo
 
 
             bROISelected = false;
-            ROI_Selected = -1;
+            ROI_Selected = RoiList.NO_ROI;
 
             if (bEyelinkConnected) 
                 ET.SendCommand("TRIAL_RESULT 0");

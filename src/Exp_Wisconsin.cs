@@ -426,7 +426,7 @@ namespace dralaRo
             sSel = sel.ToString();
 
             this.bROISelected = false;
-            this.ROI_Selected = -1;
+            this.ROI_Selected = RoiList.NO_ROI;
             myExpW.TurnOffSelectedArea();
             myExpW.TurnOffInROIArea();
             // Logs the attribute that matched the chosen card, not the rule expected in this
@@ -479,7 +479,7 @@ namespace dralaRo
                     myExpW.Refresh();
                     Thread.Sleep(ChangeRuleShowTime);
                 }
-                ROI_Selected = -1;
+                ROI_Selected = RoiList.NO_ROI;
                 MCSTStatus = _MCSTStatus.NoRule;
                 bHideNewCard = false;
                 if (bEyelinkConnected) ET.SendCommand("TRIAL_RESULT 0");

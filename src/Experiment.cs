@@ -742,7 +742,7 @@ namespace dralaRo
                         // A region is drawn highlighted while the gaze is inside it. The highlight
                         // is removed only once, on leaving, tracked by bHighlighted, to avoid
                         // redrawing every tick.
-                        if (!(myROIList.ROI_to_highlight == -1))
+                        if (myROIList.ROI_to_highlight != RoiList.NO_ROI)
                         {
                             bHighlighted = true;
                             myExpW.UpdateInROIArea(myROIList.GD_AreaCovered.x, myROIList.GD_AreaCovered.y, myROIList.GD_AreaCovered.w, myROIList.GD_AreaCovered.h, HighlightColor, iHighlightSize, 0);
@@ -1204,7 +1204,7 @@ namespace dralaRo
                     // threads lock on this object. ROI_Selected is reset so no stale index
                     // outlives the cleared list.
                     myROIList.Clear();
-                    ROI_Selected = -1;
+                    ROI_Selected = RoiList.NO_ROI;
                     myROIList.UpdateParameters(SelectionTimeWindowMs / ScanPeriodMs, SelectionTimePerc);
                 }
 
@@ -2069,7 +2069,7 @@ namespace dralaRo
 
         public Boolean EndOfTrials = false;
 
-        public int ROI_Selected = -1;
+        public int ROI_Selected = RoiList.NO_ROI;
 
         ////////////
         ///
