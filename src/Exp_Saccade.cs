@@ -344,9 +344,9 @@ namespace dralaRo
                 // Any TargetPosition other than "left" is treated as right, and any Type other
                 // than "saccade" as antisaccade.
                 if (LocalTrials.Item(ActualTrialNumber).SelectSingleNode("TargetPosition").InnerText.ToString() == "left")
-                    TriggerSide = 0; else TriggerSide = 1;
+                    TriggerSide = LEFT; else TriggerSide = RIGHT;
                 if (LocalTrials.Item(ActualTrialNumber).SelectSingleNode("Type").InnerText.ToString() == "saccade")
-                    TriggerType = 0; else TriggerType = 1;
+                    TriggerType = SACCADE; else TriggerType = ANTISACCADE;
 
                 last_x = -1000;
 

@@ -612,7 +612,7 @@ namespace dralaRo
                     break;
                 // Never reached in normal flow, because the counter is reset to 0 once it reaches
                 // MaxCorrectRules.
-                case 6:
+                case MaxCorrectRules:
                     bCorrect = false;
                     break;
             }
