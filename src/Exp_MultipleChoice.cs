@@ -195,7 +195,7 @@ namespace dralaRo
                             finally
                             {
                                 if (myfont != null)
-                                    ((IDisposable)myfont).Dispose();
+                                    myfont.Dispose();
                             }
                         }
                     }
@@ -296,7 +296,7 @@ namespace dralaRo
                             finally
                             {
                                 if (myfont != null)
-                                    ((IDisposable)myfont).Dispose();
+                                    myfont.Dispose();
                             }
                         }
                     }

@@ -284,7 +284,7 @@ namespace dralaRo
                     // last_x.
                     if (last_x > -1000)
                     {
-                        this.delta_x = (int)(iX - last_x);
+                        this.delta_x = iX - last_x;
                         last_x = iX;
 
                         // A positive jump is movement to the right. Moving away from a left target

@@ -36,9 +36,9 @@ namespace dralaRo
 
 			// Get the filename of the next image to be displayed
 			if (bTrainingMode)
-				stimulus = ((XmlElement)TrainingTrials.Item(ActualTrialNumber)).Attributes["Filename"].Value + ".bmp";
+				stimulus = TrainingTrials.Item(ActualTrialNumber).Attributes["Filename"].Value + ".bmp";
 			else
-				stimulus = ((XmlElement)Trials.Item(ActualTrialNumber)).Attributes["Filename"].Value + ".bmp";
+				stimulus = Trials.Item(ActualTrialNumber).Attributes["Filename"].Value + ".bmp";
 
 			if (stimulus != "")
 			{
@@ -115,9 +115,9 @@ namespace dralaRo
 					int x, y, wid, hei;
 					string image;
 					if (bTrainingMode)
-						image = ((XmlElement)TrainingTrials.Item(ActualTrialNumber)).Attributes["Filename"].Value + ".xml";
+						image = TrainingTrials.Item(ActualTrialNumber).Attributes["Filename"].Value + ".xml";
 					else
-						image = ((XmlElement)Trials.Item(ActualTrialNumber)).Attributes["Filename"].Value + ".xml";
+						image = Trials.Item(ActualTrialNumber).Attributes["Filename"].Value + ".xml";
 					XmlDocument targets = new XmlDocument();
 					targets.Load(sImagePath + image);
 					XmlNode node = targets.SelectSingleNode("Targets/MainTarget");

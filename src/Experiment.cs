@@ -179,7 +179,7 @@ namespace dralaRo
             // Send-only client; SendUDPString uses it for pause and stop commands.
             UDPClientToConnIn = new UdpClient("127.0.0.1", 9051);
 
-            EndPoint Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+            EndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
            
             SkFromConnOut.BeginReceiveFrom(databuffer, 0, databuffer.Length, SocketFlags.None, ref Remote, new AsyncCallback(OnReceiveFromConnectorOutput), SkFromConnOut);
             
@@ -197,7 +197,7 @@ namespace dralaRo
                 
                 socket = (Socket)ar.AsyncState;
                 
-                Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+                Remote = new IPEndPoint(IPAddress.Any, 0);
                 len = SkFromConnOut.EndReceiveFrom(ar, ref Remote);
 
                 msg = new byte[len];
@@ -234,7 +234,7 @@ namespace dralaRo
 
                     bWaitForSpaceKey = true;
 
-                    Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+                    Remote = new IPEndPoint(IPAddress.Any, 0);
                     SkFromDestAddr.BeginReceiveFrom(databuffer, 0, databuffer.Length, SocketFlags.None, ref Remote, new AsyncCallback(OnReceiveFromDestinationAddress), SkFromDestAddr);
                 }
                 else
@@ -244,12 +244,12 @@ namespace dralaRo
                     // one receive is pending on one of the two sockets.
                     if (s_msg.Contains("PauseApplication 0"))
                     {
-                        Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+                        Remote = new IPEndPoint(IPAddress.Any, 0);
                         SkFromDestAddr.BeginReceiveFrom(databuffer, 0, databuffer.Length, SocketFlags.None, ref Remote, new AsyncCallback(OnReceiveFromDestinationAddress), SkFromDestAddr);
                     }
                     else
                     {
-                        Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+                        Remote = new IPEndPoint(IPAddress.Any, 0);
                         SkFromConnOut.BeginReceiveFrom(databuffer, 0, databuffer.Length, SocketFlags.None, ref Remote, new AsyncCallback(OnReceiveFromConnectorOutput), SkFromConnOut);
                     }
 
@@ -272,7 +272,7 @@ namespace dralaRo
                 SendUDPString(PauseOn);
 
                 System.Net.Sockets.Socket socket = (Socket)ar.AsyncState;
-                EndPoint Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+                EndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
 
                 if (ExpInputMode == InputMode.P300Speller)
                 {
@@ -321,7 +321,7 @@ namespace dralaRo
                     if (iSelected < 0 || iSelected >= myROIList.myRoiList.Count)
                     {
                         SendUDPString(PauseOff);
-                        Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+                        Remote = new IPEndPoint(IPAddress.Any, 0);
                         SkFromConnOut.BeginReceiveFrom(databuffer, 0, databuffer.Length, SocketFlags.None, ref Remote, new AsyncCallback(OnReceiveFromConnectorOutput), SkFromConnOut);
                         return;
                     }
@@ -482,7 +482,7 @@ namespace dralaRo
                         {
                             SendUDPString(PauseOff); //resume the trial
 
-                            EndPoint Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+                            EndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
                             SkFromConnOut.BeginReceiveFrom(databuffer, 0, databuffer.Length, SocketFlags.None, ref Remote, new AsyncCallback(OnReceiveFromConnectorOutput), SkFromConnOut);
                             
                         }

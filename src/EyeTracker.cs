@@ -141,7 +141,7 @@ namespace dralaRo
             cal.setCalibrationTargetSize(4, 8);
             // Arguments are 0x00RRGGBB values, target colour then background, as built by
             // ColorToIntRGB.
-            cal.setCalibrationColors((uint)0x00FFFFFF, (uint)0x00000000);
+            cal.setCalibrationColors(0x00FFFFFF, 0x00000000);
 
             cal.clearCalibrationDisplay();
 
