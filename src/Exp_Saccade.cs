@@ -244,18 +244,16 @@ namespace dralaRo
             /// </summary>
             public override void UpdateCoordTimerElapsedEvent(Object sender, EventArgs e)
             {
-                float act_x = 0; float act_y = 0;
                 int iX = 0; int iY = 0;
                 bool bNewData = false;
                 DateTime dtCurrTime = DateTime.Now;
 
-                //First we need to update act_x and act_y
+                //First we need to update iX and iY
                 //Mouse Emulation
                 switch (ExpInputMode)
                 {
                     case InputMode.MouseEmulation:
                         iX = Cursor.Position.X; iY = Cursor.Position.Y;
-                        act_x = (float)iX; act_y = (float)iY;
                         bNewData = true;
                         break;
                     case InputMode.Eyetracker:

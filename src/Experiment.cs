@@ -186,22 +186,15 @@ namespace dralaRo
         }
         private void OnReceiveFromConnectorOutput(IAsyncResult ar)
         {
-            Socket socket;
             EndPoint Remote;
             int len;
-            byte[] msg;
             string s_msg;
 
             try
             {
                 
-                socket = (Socket)ar.AsyncState;
-                
                 Remote = new IPEndPoint(IPAddress.Any, 0);
                 len = SkFromConnOut.EndReceiveFrom(ar, ref Remote);
-
-                msg = new byte[len];
-                Array.Copy(databuffer, msg, len);
 
                 // The message text is decoded from the shared buffer. Both sockets use databuffer,
                 // which is why only one receive may be pending at a time.
@@ -278,9 +271,6 @@ namespace dralaRo
                 {
                     int len = socket.EndReceiveFrom(ar, ref Remote);
 
-                    byte[] msg = new byte[len];
-                    Array.Copy(databuffer, msg, len);
-                    
                     string s_msg = System.Text.Encoding.ASCII.GetString(databuffer, 0, len);
 
                     string[] s_tokens;
@@ -668,9 +658,6 @@ namespace dralaRo
         /// </summary>
         public virtual void UpdateCoordTimerElapsedEvent(Object sender, EventArgs e)
         {
-            float gaze_x=0;
-            float gaze_y=0;
-
             int current_gaze_x = 0;
             int current_gaze_y=0;
 
@@ -685,9 +672,6 @@ namespace dralaRo
                 // converts it to coordinates on the test screen.
                 if (myExpW.bMultiMonitor)
                     current_gaze_x = current_gaze_x - myExpW.offset;
-
-                gaze_x = (float)current_gaze_x;
-                gaze_y = (float)current_gaze_y;
 
                 break;
             case InputMode.Eyetracker:
@@ -794,10 +778,6 @@ namespace dralaRo
         /// </summary>
         public void StartExperiment(string ExpFileName, Boolean _do_sound, Boolean _do_countdown)
         {
-            bool bTopLevel; bool bTopMost;
-
-            bool bExpWin_TopMost; bool bExpWin_TopLevel;
-
             bool bUseSkipTechnique = true;
 
             try
@@ -823,14 +803,6 @@ namespace dralaRo
                     // The tracker comes from the control window; a standalone session makes its
                     // own, which shares the same static link.
                     ET = bStandAlone ? new EyeTracker(myLog) : myTCW.myET;
-
-                    if (!bStandAlone)
-                    {
-                        bTopLevel = myTCW.TopLevel;
-                        bTopMost = myTCW.TopMost;
-                    }
-                    bExpWin_TopLevel = myExpW.TopLevel;
-                    bExpWin_TopMost = myExpW.TopMost;
 
                     bEyelinkConnected = ET.ConnectEyelink(EDFFilename, ScreenWidth, ScreenHeight, ExperimentType == _ExperimentType.Saccade, ActualTrialNumber);
 

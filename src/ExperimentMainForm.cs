@@ -235,7 +235,7 @@ namespace dralaRo
             // released.
             if ((int)hWnd_P3Speller > 0)
             {
-                IntPtr b = SetParent(hWnd_P3Speller, IntPtr.Zero);
+                SetParent(hWnd_P3Speller, IntPtr.Zero);
             }
 
             // Short pause so the reparenting can take effect before Close tears the form down.
@@ -537,7 +537,7 @@ namespace dralaRo
             hWnd_P3Speller = FindWindow(null, "BCI2000 P3 Speller");
             if ((int)hWnd_P3Speller > 0)
             {
-                IntPtr b = SetParent(hWnd_P3Speller, hWnd );
+                SetParent(hWnd_P3Speller, hWnd );
             }
 
         }

@@ -272,24 +272,21 @@ namespace dralaRo
         /// </summary>
         public bool UpdateGaze(ref int act_x, ref int act_y)
         {
-            float act_x_f, act_y_f;
-            act_x_f = 0; act_y_f = 0;
-
             // Get new value
             SREYELINKLib.Sample newestsample = el.getNewestSample();
             if (newestsample != null)
             {
                 if (eye == SREYELINKLib.EL_EYE.EL_LEFT)
                 {
-                    act_x_f = (float)newestsample.get_gx(SREYELINKLib.EL_EYE.EL_LEFT); act_x = (int)act_x_f;
-                    act_y_f = (float)newestsample.get_gy(SREYELINKLib.EL_EYE.EL_LEFT); act_y = (int)act_y_f;
+                    act_x = (int)newestsample.get_gx(SREYELINKLib.EL_EYE.EL_LEFT);
+                    act_y = (int)newestsample.get_gy(SREYELINKLib.EL_EYE.EL_LEFT);
                 }
                 else
                 {
                     if ((eye == SREYELINKLib.EL_EYE.EL_RIGHT) || (eye == SREYELINKLib.EL_EYE.EL_BINOCULAR))
                     {
-                        act_x_f = (float)newestsample.get_gx(SREYELINKLib.EL_EYE.EL_RIGHT); act_x = (int)act_x_f;
-                        act_y_f = (float)newestsample.get_gy(SREYELINKLib.EL_EYE.EL_RIGHT); act_y = (int)act_y_f;
+                        act_x = (int)newestsample.get_gx(SREYELINKLib.EL_EYE.EL_RIGHT);
+                        act_y = (int)newestsample.get_gy(SREYELINKLib.EL_EYE.EL_RIGHT);
                     }
                 }
             }
