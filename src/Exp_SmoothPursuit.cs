@@ -172,71 +172,66 @@ namespace dralaRo
         /// </summary>
         public override void UpdateCoordTimerElapsedEvent(object sender, EventArgs e)
         {
-            bool retval = false;
-            if (!retval)
+            // Past the last entry, the whole precomputed sequence has been shown.
+            if (++actCounter < MaxCounter)
             {
-                // Past the last entry, the whole precomputed sequence has been shown.
-                if (++actCounter < MaxCounter)
+                x = PosSequenceList[actCounter].x;
+                y = PosSequenceList[actCounter].y;
+                // A repeated point redraws nothing, so a steady target costs no repaint.
+                if (this.last_x != x || this.last_y != y )
                 {
-                    x = PosSequenceList[actCounter].x;
-                    y = PosSequenceList[actCounter].y;
-                    // A repeated point redraws nothing, so a steady target costs no repaint.
-                    if (this.last_x != x || this.last_y != y )
+                    // The repaint rectangle covers both the old and the new target box, each
+                    // TargetSize wide. Example: moving from x=100 to x=110 with TargetSize 20
+                    // gives xmin 100 and xmax 130.
+                    int xmin, xmax, ymin, ymax;
+                    if (this.last_x <=x )
                     {
-                        // The repaint rectangle covers both the old and the new target box, each
-                        // TargetSize wide. Example: moving from x=100 to x=110 with TargetSize 20
-                        // gives xmin 100 and xmax 130.
-                        int xmin, xmax, ymin, ymax;
-                        if (this.last_x <=x )
-                        {
-                            xmin = this.last_x;
-                            xmax = x+TargetSize;
-                        }
-                        else
-                        {
-                            xmin = x;
-                            xmax = this.last_x+TargetSize;
-                        }
-
-                        if (this.last_y <= y)
-                        {
-                            ymin = this.last_y;
-                            ymax = y+TargetSize;
-                        }
-                        else
-                        {
-                            ymin = y;
-                            ymax = this.last_y+TargetSize;
-                        }
-
-                        // Updated before the Invoke, so the next tick compares against this point.
-                        this.last_x = x;
-                        this.last_y = y;
-                        myExpW.Invoke(new EventHandler(delegate
-                            {
-                                myExpW.UpdateTargetCoord(x, y, xmax,xmin,ymax,ymin, this.bkgrnd);
-                            }));
-                    }
-                }
-                else
-                {
-                    // In training mode, the end of the sequence hands over to the real trials
-                    // instead of ending the test.
-                    if (bTrainingMode)
-                    {
-                        FromTrainingToTrials();
+                        xmin = this.last_x;
+                        xmax = x+TargetSize;
                     }
                     else
                     {
-                        this.StopPeriodicTimer();
-                        // Marks the last trial as reached, since the single sequence held every
-                        // trial.
-                        ActualTrialNumber = Trials.Count - 1;
-                        EndOfTrials = true;
-                        this.EndOfTest();
+                        xmin = x;
+                        xmax = this.last_x+TargetSize;
                     }
-                }
 
+                    if (this.last_y <= y)
+                    {
+                        ymin = this.last_y;
+                        ymax = y+TargetSize;
+                    }
+                    else
+                    {
+                        ymin = y;
+                        ymax = this.last_y+TargetSize;
+                    }
+
+                    // Updated before the Invoke, so the next tick compares against this point.
+                    this.last_x = x;
+                    this.last_y = y;
+                    myExpW.Invoke(new EventHandler(delegate
+                        {
+                            myExpW.UpdateTargetCoord(x, y, xmax,xmin,ymax,ymin, this.bkgrnd);
+                        }));
+                }
+            }
+            else
+            {
+                // In training mode, the end of the sequence hands over to the real trials
+                // instead of ending the test.
+                if (bTrainingMode)
+                {
+                    FromTrainingToTrials();
+                }
+                else
+                {
+                    this.StopPeriodicTimer();
+                    // Marks the last trial as reached, since the single sequence held every
+                    // trial.
+                    ActualTrialNumber = Trials.Count - 1;
+                    EndOfTrials = true;
+                    this.EndOfTest();
+                }
             }
 
         }
@@ -255,14 +250,11 @@ namespace dralaRo
             double y_speed = 0.0, y_accel = 0.0, y_omega = 0.0, y_omega0 = 0.0, y_radius = 0.0, y_k_radius=0.0;
             double t; //current time from movement start
             bool end = false;
-            bool actual_time = false;
 
             if (last_t ==0.0) 
             {
-                actual_time = true;
                 last_t = new_t;
             }
-            else actual_time = false;
 
             t = new_t - last_t;
 
