@@ -146,8 +146,8 @@ namespace dralaRo
 
         public override void UpdateCanvas()
         {
-            int x, y, w, h, i, sy, text_width,ss,ii,margin;
-            string sx, sy_, itemFile;
+            int x, y, w, h, i, given_width, actual_width,cx,cy,divisions;
+            string sx, sy, itemFile;
             string msg = "", basic_item = "";
             // The mutex is released in finally, so an error while drawing does not leave it owned.
             UpdateCanvasMtx.WaitOne();
@@ -165,37 +165,32 @@ namespace dralaRo
                 {
                     for (i = 0; i < ROIs.Count; i++)
                     {
-                        // The "w" node goes into h and the "h" node into w. The rectangles below
-                        // use h as the width and w as the height, so the sizes still come out as
-                        // width by height.
-                        h = int.Parse(ROIs.Item(i).SelectSingleNode("w").InnerText.ToString());
-                        w = int.Parse(ROIs.Item(i).SelectSingleNode("h").InnerText.ToString());
+                        w = int.Parse(ROIs.Item(i).SelectSingleNode("w").InnerText.ToString());
+                        h = int.Parse(ROIs.Item(i).SelectSingleNode("h").InnerText.ToString());
                         sx = ROIs.Item(i).SelectSingleNode("x").InnerText.ToString();
-                        sy_ = ROIs.Item(i).SelectSingleNode("y").InnerText.ToString();
+                        sy = ROIs.Item(i).SelectSingleNode("y").InnerText.ToString();
                         x = int.Parse(sx.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
-                        y = int.Parse(sy_.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
+                        y = int.Parse(sy.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
                         // The ROI centre is a percentage of the screen when it has a percent sign,
                         // as in UpdateConstantROIList, and otherwise in pixels. For example, x=25%
-                        // on a 1920-pixel screen gives ss=480.
-                        ss = sx.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol) ? x * ScreenWidth / 100 : x;
-                        ii = sy_.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol) ? y * ScreenHeight / 100 : y;
+                        // on a 1920-pixel screen gives cx=480.
+                        cx = sx.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol) ? x * ScreenWidth / 100 : x;
+                        cy = sy.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol) ? y * ScreenHeight / 100 : y;
 
                         if(bEyelinkConnected)
                         {
                             string id=ROIs.Item(i).SelectSingleNode("ID").InnerText.ToString();
                             // Sends the interest area to EyeLink as left, top, right and bottom
                             // around the centre, numbered from 1 and labelled with the ROI ID.
-                            ET.SendMessage("!V IAREA RECTANGLE " + (i+1).ToString() + " " + (ss-h/2).ToString() + " " + (ii-w/2).ToString() + " " + (ss+h/2).ToString() + " " + (ii+w/2).ToString() + " " + id);
+                            ET.SendMessage("!V IAREA RECTANGLE " + (i+1).ToString() + " " + (cx-w/2).ToString() + " " + (cy-h/2).ToString() + " " + (cx+w/2).ToString() + " " + (cy+h/2).ToString() + " " + id);
                         }
                         itemFile = ROIs.Item(i).SelectSingleNode("img").InnerText.ToString();
                         if (itemFile != "")
                         {
                             Image myItem = Image.FromFile(sImagePath + itemFile);
                             
-                            sy = myItem.Width;
-                            text_width = myItem.Height;
-                            x = ss - sy / 2;
-                            y = ii - text_width / 2;
+                            x = cx - myItem.Width / 2;
+                            y = cy - myItem.Height / 2;
                             myCanvas.DrawImageUnscaled(myItem, x, y);
                             if(bEyelinkConnected)
                                 ET.SendMessage("!V IMGLOAD TOP_LEFT " + sImagePath + itemFile + " " + x.ToString() + " " + y.ToString());
@@ -207,10 +202,10 @@ namespace dralaRo
                             // image draw nothing.
                             if (basic_item != "")
                             {
-                                x = ss - h / 2;
-                                y = ii - w / 2;
+                                x = cx - w / 2;
+                                y = cy - h / 2;
                                 Font myFont = new Font("Arial", 30, FontStyle.Regular, GraphicsUnit.Point);
-                                Rectangle cell = new Rectangle(x, y, h, w);
+                                Rectangle cell = new Rectangle(x, y, w, h);
                                 TextFormatFlags flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter;
                                 TextRenderer.DrawText(myCanvas, basic_item, myFont, cell, frgrnd, flags);
                             }
@@ -221,7 +216,7 @@ namespace dralaRo
                 
 
 
-                margin = 3;                
+                divisions = 3;                
 
                 x = ScreenWidth * infoRectX / 100;
                 y = ScreenHeight * infoRectY / 100;
@@ -232,40 +227,40 @@ namespace dralaRo
                 // The bar widths scale with MaxMoney. For example, with w=1000 and MaxMoney=4000,
                 // ActualMoney=2000 gives a green bar 500 pixels wide. Money above MaxMoney draws
                 // past the frame.
-                text_width =  ActualMoney * w / MaxMoney;
-                sy = GivenMoney * w / MaxMoney;
+                actual_width =  ActualMoney * w / MaxMoney;
+                given_width = GivenMoney * w / MaxMoney;
 
-                Rectangle actual = new Rectangle(x, y, text_width, h / 2);
-                Rectangle given = new Rectangle(x, y + h / 2, sy, h / 2);
+                Rectangle actual = new Rectangle(x, y, actual_width, h / 2);
+                Rectangle given = new Rectangle(x, y + h / 2, given_width, h / 2);
 
-                SolidBrush fondoText = new SolidBrush(Color.Red);
-                SolidBrush front = new SolidBrush(Color.Green);
+                SolidBrush givenBrush = new SolidBrush(Color.Red);
+                SolidBrush actualBrush = new SolidBrush(Color.Green);
                 Pen frame = new Pen(frgrnd);
 
 
-                myCanvas.FillRectangle(front, actual);
+                myCanvas.FillRectangle(actualBrush, actual);
 
-                myCanvas.FillRectangle(fondoText, given);
+                myCanvas.FillRectangle(givenBrush, given);
 
                 myCanvas.DrawRectangle(frame, x, y, w, h);
 
                
 
-                // The outer ticks split the bar into thirds (margin 3), 15 to 30 pixels above and
-                // below the frame.
-                for (int cont = 0; cont <= margin; cont++)
+                // The outer ticks split the bar into thirds, 15 to 30 pixels above and below the
+                // frame.
+                for (int cont = 0; cont <= divisions; cont++)
                 {
-                    myCanvas.DrawLine(frame, x + cont * w / margin, y-15, x + cont * w / margin, y-30);
-                    myCanvas.DrawLine(frame, x + cont * w / margin, y + h+15, x + cont * w / margin, y + h + 30);
+                    myCanvas.DrawLine(frame, x + cont * w / divisions, y-15, x + cont * w / divisions, y-30);
+                    myCanvas.DrawLine(frame, x + cont * w / divisions, y + h+15, x + cont * w / divisions, y + h + 30);
 
                 }
                 // The inner ticks split the bar into sixths, just across the top and bottom edges.
-                margin = 6;
+                divisions = 6;
 
-                for (int cont = 0; cont <= margin; cont++)
+                for (int cont = 0; cont <= divisions; cont++)
                 {
-                    myCanvas.DrawLine(frame, x + cont * w / margin,y - 3, x + cont * w / margin, y + 3);
-                    myCanvas.DrawLine(frame, x + cont * w / margin, y + h - 3, x + cont * w / margin, y + h + 3);
+                    myCanvas.DrawLine(frame, x + cont * w / divisions,y - 3, x + cont * w / divisions, y + 3);
+                    myCanvas.DrawLine(frame, x + cont * w / divisions, y + h - 3, x + cont * w / divisions, y + h + 3);
 
                 }
 
@@ -621,8 +616,8 @@ namespace dralaRo
         {
             try
             {
-                int x0, i, y0, w, h, sx, sy;
-                string sx_, sy_;
+                int x0, i, y0, w, h, _x, _y;
+                string sx, sy;
                 bool bActive;
 
                 string item;
@@ -642,25 +637,25 @@ namespace dralaRo
                     w = int.Parse(ROIs.Item(i).SelectSingleNode("w").InnerText.ToString());
                     h = int.Parse(ROIs.Item(i).SelectSingleNode("h").InnerText.ToString());
 
-                    sx_ = ROIs.Item(i).SelectSingleNode("x").InnerText.ToString();
-                    sy_ = ROIs.Item(i).SelectSingleNode("y").InnerText.ToString();
+                    sx = ROIs.Item(i).SelectSingleNode("x").InnerText.ToString();
+                    sy = ROIs.Item(i).SelectSingleNode("y").InnerText.ToString();
 
 
-                    if (sx_.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol))
+                    if (sx.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol))
                     {
-                        sx = int.Parse(sx_.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
-                        x0 = sx * ScreenWidth / 100 - w / 2;
+                        _x = int.Parse(sx.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
+                        x0 = _x * ScreenWidth / 100 - w / 2;
                     }
                     else
-                        x0 = int.Parse(sx_) - w / 2;
+                        x0 = int.Parse(sx) - w / 2;
 
-                    if (sy_.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol))
+                    if (sy.Contains(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol))
                     {
-                        sy = int.Parse(sy_.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
-                        y0 = sy * ScreenHeight / 100 - h / 2;
+                        _y = int.Parse(sy.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
+                        y0 = _y * ScreenHeight / 100 - h / 2;
                     }
                     else
-                        y0 = int.Parse(sy_) - h / 2;
+                        y0 = int.Parse(sy) - h / 2;
 
                     bActive = bool.Parse(ROIs.Item(i).SelectSingleNode("active").InnerText.ToString());
                     item = ROIs.Item(i).SelectSingleNode("item").InnerText.ToString();
