@@ -99,11 +99,11 @@ namespace dralaRo
                     UpdateCanvasMtx.WaitOne();
                     Graphics g = Graphics.FromImage(WorkingCanvas);
                     g.Clear(bkgrnd);
-                    XmlNodeList trail_items;
+                    XmlNodeList trial_items;
                     if (bTrainingMode)
-                        trail_items = TrainingTrials.Item(ActualTrialNumber).SelectNodes("ROIs/ROI");
+                        trial_items = TrainingTrials.Item(ActualTrialNumber).SelectNodes("ROIs/ROI");
                     else
-                        trail_items = Trials.Item(ActualTrialNumber).SelectNodes("ROIs/ROI");
+                        trial_items = Trials.Item(ActualTrialNumber).SelectNodes("ROIs/ROI");
 
 
                     for (int i = 0; i < ROIs.Count; i++)
@@ -143,8 +143,8 @@ namespace dralaRo
                         {
                             // Indexed with the same i as ROIs, so each trial must list at least as
                             // many ROI nodes as ROIs does.
-                            sImgName = trail_items.Item(i).SelectSingleNode("img").InnerText.ToString();
-                            sTxt = trail_items.Item(i).SelectSingleNode("text").InnerText.ToString();
+                            sImgName = trial_items.Item(i).SelectSingleNode("img").InnerText.ToString();
+                            sTxt = trial_items.Item(i).SelectSingleNode("text").InnerText.ToString();
                         }
 
                         // An image wins over text; text is drawn only when the image name is
@@ -217,25 +217,25 @@ namespace dralaRo
                     Graphics g = Graphics.FromImage(WorkingCanvas);
                     g.Clear(bkgrnd);
 
-                    XmlNodeList trail_items;
+                    XmlNodeList trial_items;
                     if (bTrainingMode)
-                        trail_items = TrainingTrials.Item(ActualTrialNumber).SelectNodes("ROIs/ROI");
+                        trial_items = TrainingTrials.Item(ActualTrialNumber).SelectNodes("ROIs/ROI");
                     else
-                        trail_items = Trials.Item(ActualTrialNumber).SelectNodes("ROIs/ROI");
+                        trial_items = Trials.Item(ActualTrialNumber).SelectNodes("ROIs/ROI");
 
 
-                    for (int i = 0; i < trail_items.Count; i++)
+                    for (int i = 0; i < trial_items.Count; i++)
                     {
                         
-                        bool require_blink = bool.Parse(trail_items.Item(i).SelectSingleNode("active").InnerText.ToString());
+                        bool require_blink = bool.Parse(trial_items.Item(i).SelectSingleNode("active").InnerText.ToString());
                         if ((ExpInputMode == InputMode.P300Speller) && (require_blink==true))
                             continue;
 
                         // Get ROI dimensions and position
-                        width = int.Parse(trail_items.Item(i).SelectSingleNode("w").InnerText.ToString());
-                        height = int.Parse(trail_items.Item(i).SelectSingleNode("h").InnerText.ToString());
-                        sx = trail_items.Item(i).SelectSingleNode("x").InnerText.ToString();
-                        sy = trail_items.Item(i).SelectSingleNode("y").InnerText.ToString();
+                        width = int.Parse(trial_items.Item(i).SelectSingleNode("w").InnerText.ToString());
+                        height = int.Parse(trial_items.Item(i).SelectSingleNode("h").InnerText.ToString());
+                        sx = trial_items.Item(i).SelectSingleNode("x").InnerText.ToString();
+                        sy = trial_items.Item(i).SelectSingleNode("y").InnerText.ToString();
                         cx = int.Parse(sx.Replace(NumberFormatInfo.CurrentInfo.PercentSymbol, ""));   // Percent of center point
                         cy = int.Parse(sy.Replace(NumberFormatInfo.CurrentInfo.PercentSymbol, ""));
 
@@ -245,15 +245,15 @@ namespace dralaRo
 
                         if (bEyelinkConnected)
                         {
-                            string iarea_string = trail_items.Item(i).SelectSingleNode("ID").InnerText.ToString();
+                            string iarea_string = trial_items.Item(i).SelectSingleNode("ID").InnerText.ToString();
                             ET.SendMessage("!V IAREA RECTANGLE " + (i + 1) + " " + (x - width / 2).ToString() + " " + (y - height / 2).ToString() + " " + (x + width / 2).ToString() + " " + (y + height / 2).ToString() + " " + iarea_string);
                         }
 
 
                         // The text is read only for an answer with no image.
-                        sImgName = trail_items.Item(i).SelectSingleNode("img").InnerText.ToString();
+                        sImgName = trial_items.Item(i).SelectSingleNode("img").InnerText.ToString();
                         if (sImgName == "")
-                            sTxt = trail_items.Item(i).SelectSingleNode("text").InnerText.ToString();
+                            sTxt = trial_items.Item(i).SelectSingleNode("text").InnerText.ToString();
 
                         if (sImgName != "")
                         {

@@ -131,13 +131,13 @@ namespace dralaRo
             DirectionFontSize = int.Parse(xmldoc.SelectSingleNode("Experiment/DirectionFontSize").InnerText);
 
             int iX, iY, iROIx, iROIy;
-            string sTemp1 = xmldoc.SelectSingleNode("Experiment/DirectionLineX").InnerText;
-            string sTemp2 = xmldoc.SelectSingleNode("Experiment/DirectionLineY").InnerText;
+            string sx = xmldoc.SelectSingleNode("Experiment/DirectionLineX").InnerText;
+            string sy = xmldoc.SelectSingleNode("Experiment/DirectionLineY").InnerText;
 
             // Direction position is given as a percent of the screen, with an optional culture
             // percent sign, e.g. "50%" on a 1920 px width gives 960. int.Parse rejects decimals.
-            DirectionLineX = ScreenWidth * int.Parse(sTemp1.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""))/100;
-            DirectionLineY = ScreenHeight * int.Parse(sTemp2.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, "")) / 100;
+            DirectionLineX = ScreenWidth * int.Parse(sx.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""))/100;
+            DirectionLineY = ScreenHeight * int.Parse(sy.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, "")) / 100;
             DirectionLineW = int.Parse(xmldoc.SelectSingleNode("Experiment/DirectionLineW").InnerText);
             DirectionLineH = int.Parse(xmldoc.SelectSingleNode("Experiment/DirectionLineH").InnerText);
             AnswerShowTime = int.Parse(xmldoc.SelectSingleNode("Experiment/AnswerShowTime").InnerText);
@@ -166,13 +166,13 @@ namespace dralaRo
                 RefCardArray[i].w = int.Parse(ROIs.Item(i).SelectSingleNode("w").InnerText.ToString());
                 RefCardArray[i].h = int.Parse(ROIs.Item(i).SelectSingleNode("h").InnerText.ToString());
 
-                sTemp1 = ROIs.Item(i).SelectSingleNode("x").InnerText.ToString();
-                sTemp2 = ROIs.Item(i).SelectSingleNode("y").InnerText.ToString();
+                sx = ROIs.Item(i).SelectSingleNode("x").InnerText.ToString();
+                sy = ROIs.Item(i).SelectSingleNode("y").InnerText.ToString();
 
                 // ROI x/y are percent positions of the card centre. They are converted to a
                 // top-left corner, e.g. 50% of 1920 with w=200 gives x=860.
-                iROIx = int.Parse(sTemp1.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
-                iROIy = int.Parse(sTemp2.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
+                iROIx = int.Parse(sx.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
+                iROIy = int.Parse(sy.Replace(CultureInfo.CurrentCulture.NumberFormat.PercentSymbol, ""));
 
                 iX = iROIx * ScreenWidth / 100;
                 iY = iROIy * ScreenHeight / 100;
