@@ -461,7 +461,7 @@ namespace dralaRo
 
                 // Each selection counts val / N, so a trial with N selections sums to the mean
                 // value, e.g. N = 3 with values 2, 2 and 5 gives 3.0.
-                SumVal += (double)val / (double)MaxSelectionsPerTrial;
+                SumVal += (double)val / MaxSelectionsPerTrial;
             }
             else
             {

@@ -202,7 +202,7 @@ namespace dralaRo
            Graphics g = TransparentPanel.CreateGraphics();
            // Clears to the form's BackColor rather than the panel's transparent colour.
            g.Clear(this.BackColor);
-           using (Pen pen = new Pen(sel_color, (float)sel_size))
+           using (Pen pen = new Pen(sel_color, sel_size))
                g.DrawRectangle(pen, x, y, w, h);
 
             g.Dispose() ;

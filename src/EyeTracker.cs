@@ -393,7 +393,7 @@ namespace dralaRo
 
             lresult = (lresult + ((uint)c.R << 16));
             lresult = (lresult + ((uint)c.G << 8));
-            lresult += (uint)c.B;
+            lresult += c.B;
             return lresult;
         }
 
