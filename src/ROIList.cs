@@ -96,9 +96,9 @@ namespace dralaRo
             ThrForSelection = NumStepForSelection * _thrForSelectionPerc / 100;
         }
 
-        public void AddElement(int _x0, int y_0, int width, int height, bool _active, string _ID, string _item, int _value)
+        public void AddElement(int _x0, int _y0, int width, int height, bool _active, string _ID, string _item, int _value)
         {
-            RoiListElement act_roi = new RoiListElement(_x0, y_0, width, height, NumStepForSelection, ThrForSelection, _active, _ID, _item, _value);
+            RoiListElement act_roi = new RoiListElement(_x0, _y0, width, height, NumStepForSelection, ThrForSelection, _active, _ID, _item, _value);
             myRoiList.Add(act_roi);
         }
 
